@@ -81,13 +81,13 @@ namespace copyARX
                     }
                     descRootDir = token.ToObject<string>();
                 }
-                var target = descRootDir + "\\" + desc;
+                var target = descRootDir + Path.DirectorySeparatorChar + desc;
                 if (!System.IO.Directory.Exists(target))
                 {
                     Console.WriteLine(String.Format("{0} 文件夹未找到!", target));
                     return;
                 }
-                var desc_path = target  + "\\" + System.IO.Path.GetFileName(src);
+                var desc_path = target  + Path.DirectorySeparatorChar + System.IO.Path.GetFileName(src);
                 System.IO.File.Copy(src, desc_path, true);
                 Console.WriteLine(String.Format("拷贝文件从：\n {0}\n 到：\n {1} \n成功.", src, desc_path));
                 return;
@@ -95,7 +95,7 @@ namespace copyARX
 
             if (args.Length < 6)
             {
-                Console.WriteLine("参数不足,请重新配置,", "(例如:$(ProjectName) $(PlatformToolset) $(Configuration) $(Platform) $(TargetExt) exepath.txt sysPath)");
+                Console.WriteLine("参数不足,请重新配置,(例如:$(ProjectName) $(PlatformToolset) $(Configuration) $(Platform) $(TargetExt) exepath.txt sysPath)");
                 return;
             }
             var fileName = args[0];
@@ -111,9 +111,9 @@ namespace copyARX
                 arx=args[6];
             }
 
-            root = root.Substring(0, root.LastIndexOf("\\"));
-            configFile = root + "\\" + configFile;
-            root = root.Substring(0, root.LastIndexOf("\\")) + "\\";
+            root = root.Substring(0, root.LastIndexOf(Path.DirectorySeparatorChar));
+            configFile = root + Path.DirectorySeparatorChar + configFile;
+            root = root.Substring(0, root.LastIndexOf(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar;
             if (!System.IO.File.Exists(configFile))
             {
                 Console.WriteLine(configFile + "文件未找到。");
@@ -214,8 +214,8 @@ namespace copyARX
                 }
                 if (useData.useSrcRoot)
                 {
-                    newSrcFile = String.Format("{0}\\{1}\\{2}{3}", src_rootDir, useData.src_path, fileName, exSuffix);
-                    oldSrcFile = String.Format("{0}\\{1}-[]-[]\\{2}{3}", src_rootDir, useData.src_path, fileName, exSuffix);
+                    newSrcFile = String.Format("{0}{4}{1}{4}{2}{3}", src_rootDir, useData.src_path, fileName, exSuffix, Path.DirectorySeparatorChar);
+                    oldSrcFile = String.Format("{0}{4}{1}-[]-[]{4}{2}{3}", src_rootDir, useData.src_path, fileName, exSuffix, Path.DirectorySeparatorChar);
                     if (File.Exists(newSrcFile) && !File.Exists(oldSrcFile))
                         src = newSrcFile;
                     else if (!File.Exists(newSrcFile) && File.Exists(oldSrcFile))
@@ -238,7 +238,7 @@ namespace copyARX
                 }
                 else
                 {
-                    src = useData.src_path + "\\" + fileName + exSuffix;
+                    src = useData.src_path + Path.DirectorySeparatorChar + fileName + exSuffix;
                 }
                 if (!File.Exists(src))
                 {
@@ -247,11 +247,11 @@ namespace copyARX
                 }
                 if (useData.useDescRoot)
                 {
-                    desc = configRootDir + "\\" + useData.desc_path + "\\";
+                    desc = configRootDir + Path.DirectorySeparatorChar + useData.desc_path + Path.DirectorySeparatorChar;
                 }
                 else
                 {
-                    desc = useData.desc_path +"\\";
+                    desc = useData.desc_path +Path.DirectorySeparatorChar;
                 }
                 if (!System.IO.Directory.Exists(desc))
                 {
