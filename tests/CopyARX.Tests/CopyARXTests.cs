@@ -64,7 +64,7 @@ namespace copyARX.Tests
         {
             var win32 = Item("2020", "x64/Release", "other");
             win32["Platform"] = "Win32";
-            var output = PostBuild(win32, Item("2020", "x64/Release", "plug"), Item("2021", "x64/Release", "other"));
+            var output = PostBuild(Item("2020", "x64/Release", "plug"), win32);
 
             Assert.Contains("成功", output);
             Assert.Equal("new", Copied("plug"));
