@@ -222,8 +222,8 @@ namespace copyARX
                         src = oldSrcFile;
                     else if (File.Exists(newSrcFile) && File.Exists(oldSrcFile))
                     {
-                        var t0 = File.GetCreationTime(newSrcFile);
-                        var t1 = File.GetCreationTime(oldSrcFile);
+                        var t0 = File.GetLastWriteTime(newSrcFile);
+                        var t1 = File.GetLastWriteTime(oldSrcFile);
                         if (t0 >= t1)
                             src = newSrcFile;
                         else
