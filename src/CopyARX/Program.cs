@@ -73,7 +73,7 @@ namespace copyARX
                 using (StreamReader sr = System.IO.File.OpenText(cmakeConfig))
                 {
                     var o = (JObject)JToken.ReadFrom(new JsonTextReader(sr));
-                    JToken token = String.Empty;
+                    JToken token;
                     if (o.TryGetValue("desc_root", out token) == false)
                     {
                         Console.WriteLine("文件未找到 desc_root 配置。");
@@ -124,7 +124,7 @@ namespace copyARX
             {
                 var o = (JObject)JToken.ReadFrom(new JsonTextReader(sr));
                
-                JToken token = String.Empty;
+                JToken token;
                 if (o.TryGetValue("desc_root", out token) == false)
                 {
                     Console.WriteLine("文件未找到 desc_root 配置。");
